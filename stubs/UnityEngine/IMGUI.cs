@@ -62,8 +62,7 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
 
-        // Label and screen rect (pixels from the top left) of each control drawn since the last
-        // repaint began.
+        // Label and screen rect (pixels from the top left) of each control drawn in the last repaint.
         public static readonly List<KeyValuePair<string, Rect>> Controls = new List<KeyValuePair<string, Rect>>();
         public static GUISkin skin = new GUISkin();
         public static Color color = Color.white;
@@ -74,8 +73,6 @@ namespace UnityEngine
 
         internal static void BeginPass()
         {
-            if (Event.current.type == EventType.Repaint)
-                Controls.Clear();
             tooltip = "";
             controlId = 0;
             enabled = true;

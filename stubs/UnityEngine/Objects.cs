@@ -141,12 +141,13 @@ namespace UnityEngine
         {
             if (destroyed)
                 return;
-            for (int i = transform.childCount - 1; i >= 0; i--)
-                transform.GetChild(i).gameObject.DestroyNow();
+            Transform own = transform;
+            for (int i = own.childCount - 1; i >= 0; i--)
+                own.GetChild(i).gameObject.DestroyNow();
             foreach (Component c in components.ToArray())
                 c.DestroyNow();
-            if (transform.parent != null)
-                transform.parent.children.Remove(transform);
+            if (own.parent != null)
+                own.parent.children.Remove(own);
             All.Remove(this);
             destroyed = true;
         }

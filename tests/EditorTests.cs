@@ -1,0 +1,196 @@
+using System.IO;
+using System.Linq;
+using HostStandIn;
+using KSP.UI.Screens;
+using UnityEngine;
+using VesselPainter.Paint;
+using Xunit;
+
+namespace VesselPainter.Tests
+{
+    public class EditorTests
+    {
+        [Fact]
+        public void ToolbarButtonTurnsPaintModeWithLockAndWindowOnAndOff()
+        {
+            Editor.Open();
+            Editor.PaintMode();
+            Assert.True(InputLockManager.lockStack.Count == 1);
+            Assert.Contains(GUI.Controls, c => c.Key.Contains("Undo"));
+            ApplicationLauncher.Instance.Buttons[0].Click();
+            Player.Frame();
+            Assert.Empty(InputLockManager.lockStack);
+            Assert.DoesNotContain(GUI.Controls, c => c.Key.Contains("Undo"));
+        }
+
+        [Fact]
+        public void DragPaintsTheSelectedLayerOnlyWhereTheBrushWent()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.Layer = 2;
+            Editor.Stroke(Editor.Front(-0.5f, 0f), Editor.Front(0.5f, 0f));
+            Assert.True(Editor.Painted(Editor.Pod, 2) > 0);
+            Assert.Equal(0, Editor.Painted(Editor.Pod, 0));
+            Color32[] mask = Editor.Mask(Editor.Pod);
+            Assert.True(File.Exists(PaintCache.MaskPath(EditorLogic.fetch.ship.persistentId, "1@pod", "model")));
+            // Nothing reaches the back face, which looks away from the camera.
+            Assert.True(Editor.Painted(Editor.Pod, 2) < mask.Length / 60);
+        }
+
+        [Fact]
+        public void ShiftClicksAndTheLineToolPaintFromStartToEnd()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.CurrentTool = PaintTool.Tool.Line;
+            Player.Click(Editor.Front(-0.8f, 0f));
+            Assert.Equal(0, Editor.Painted(Editor.Pod, 0));
+            Player.Click(Editor.Front(0.8f, 0f));
+            int line = Editor.Painted(Editor.Pod, 0);
+            Assert.True(line > 0);
+            tool.CurrentTool = PaintTool.Tool.Brush;
+            Player.Hold(KeyCode.LeftShift);
+            Player.Click(Editor.Front(-0.8f, 0.5f));
+            Player.Click(Editor.Front(0.8f, 0.5f));
+            Player.Release(KeyCode.LeftShift);
+            Assert.True(Editor.Painted(Editor.Pod, 0) > line * 3 / 2);
+        }
+
+        [Fact]
+        public void EraserClearPartAndFillChangeThePaint()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.CurrentTool = PaintTool.Tool.AreaFill;
+            Player.Click(Editor.Front(0f, 0f));
+            int filled = Editor.Painted(Editor.Pod, 0);
+            // The box's faces share corners, so the whole box is one connected surface.
+            Assert.True(filled > Editor.Mask(Editor.Pod).Length / 2);
+            tool.CurrentTool = PaintTool.Tool.Eraser;
+            tool.Strength = 1f;
+            Editor.Stroke(Editor.Front(-0.5f, 0f), Editor.Front(0.5f, 0f));
+            Assert.True(Editor.Painted(Editor.Pod, 0) < filled);
+            tool.CurrentTool = PaintTool.Tool.ClearPart;
+            Player.Click(Editor.Front(0f, 0.5f));
+            Assert.Equal(0, Editor.Painted(Editor.Pod, 0));
+        }
+
+        [Fact]
+        public void BrushSettingsChangeWhatIsPainted()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.Radius = 0.3f;
+            int Dab(PaintOverlay.BrushShape shape, int layer)
+            {
+                tool.Shape = shape;
+                tool.Layer = layer;
+                Player.Click(Editor.Front(0f, 0f));
+                return Editor.Painted(Editor.Pod, layer);
+            }
+            int round = Dab(PaintOverlay.BrushShape.Round, 0);
+            int square = Dab(PaintOverlay.BrushShape.Square, 1);
+            int diamond = Dab(PaintOverlay.BrushShape.Diamond, 2);
+            int line = Dab(PaintOverlay.BrushShape.Line, 3);
+            Assert.True(square > round && round > diamond && diamond > line && line > 0);
+            tool.Radius = 5f;
+            Assert.Equal(PaintTool.MaxRadius, tool.Radius);
+        }
+
+        [Fact]
+        public void MirrorModePaintsTheSymmetryCounterpart()
+        {
+            PaintTool tool = Editor.Open();
+            Part twin = KspHost.AddPart("pod", 2, new Vector3(4f, 0f, 0f), new Vector3(2f, 2f, 2f));
+            EditorLogic.fetch.ship.parts.Add(twin);
+            Editor.Pod.symMethod = SymmetryMethod.Mirror;
+            Editor.Pod.symmetryCounterparts.Add(twin);
+            Editor.PaintMode();
+            tool.MirrorMode = true;
+            Editor.Stroke(Editor.Front(-0.5f, 0f), Editor.Front(0.5f, 0f));
+            Assert.True(Editor.Painted(twin, 0) > 0);
+            Assert.InRange(Editor.Painted(twin, 0), Editor.Painted(Editor.Pod, 0) * 0.9, Editor.Painted(Editor.Pod, 0) * 1.1);
+        }
+
+        [Fact]
+        public void PaintStaysInsideARectangleSelectionUntilItIsCleared()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.CurrentTool = PaintTool.Tool.SelectRect;
+            Editor.Stroke(Editor.Front(-0.9f, -0.9f), Editor.Front(0f, 0.9f));
+            Assert.True(tool.HasSelection);
+            tool.CurrentTool = PaintTool.Tool.AreaFill;
+            Player.Click(Editor.Front(-0.5f, 0f));
+            int inside = Editor.Painted(Editor.Pod, 0);
+            Assert.True(inside > 0);
+            Assert.True(inside < Editor.Mask(Editor.Pod).Length / 12);
+            Player.ClickControl("Clear selection");
+            Assert.False(tool.HasSelection);
+        }
+
+        [Fact]
+        public void UndoKeepsTenStepsAndClearCraftIsOneStep()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            for (int i = 0; i < 12; i++)
+                Player.Click(Editor.Front(-0.8f + i * 0.14f, 0f));
+            Assert.Equal(10, tool.UndoCount);
+            int painted = Editor.Painted(Editor.Pod, 0);
+            tool.ClearCraft();
+            Assert.Equal(0, Editor.Painted(Editor.Pod, 0));
+            Player.Key(KeyCode.Z, KeyCode.LeftControl);
+            Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));
+            Player.ClickControl("Undo (");
+            Assert.True(Editor.Painted(Editor.Pod, 0) < painted);
+        }
+
+        [Fact]
+        public void ColourPickerHexAppliesOnOkAndIgnoresWrongText()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            Player.ClickControl("colour of");
+            Player.ClickControl("field 9");
+            Player.Type("\b\b\b\b\b\b\b\bzz");
+            Player.ClickControl("OK");
+            Color before = tool.LayerColor(0);
+            Player.ClickControl("colour of");
+            Player.ClickControl("field 9");
+            Player.Type("\b\b\b\b\b\b\b\b00ff00");
+            Player.ClickControl("OK");
+            Assert.Equal(new Color(0f, 1f, 0f, before.a).ToString(), tool.LayerColor(0).ToString());
+            Assert.NotEqual(before.ToString(), tool.LayerColor(0).ToString());
+        }
+
+        [Fact]
+        public void ACopiedPartAdoptsThePaintOfItsSource()
+        {
+            Editor.Open();
+            Editor.PaintMode();
+            Editor.Stroke(Editor.Front(-0.5f, 0f), Editor.Front(0.5f, 0f));
+            // The game copies the part's objects, the overlay child with its material among them.
+            Part copy = KspHost.AddPart("pod", 2, new Vector3(5f, 0f, 0f), new Vector3(2f, 2f, 2f));
+            MeshRenderer source = Editor.Pod.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "VesselPainterOverlay");
+            GameObject cloned = new GameObject("VesselPainterOverlay");
+            cloned.transform.SetParent(copy.GetComponentsInChildren<MeshRenderer>()[0].transform, false);
+            cloned.AddComponent<MeshRenderer>().sharedMaterial = source.sharedMaterial;
+            GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartCopied, copy);
+            Player.Frame();
+            Assert.Equal(Editor.Painted(Editor.Pod, 0), Editor.Painted(copy, 0));
+        }
+
+        [Fact]
+        public void SelectionSkipsPointsFacingAwayAndOutsideThePolygon()
+        {
+            Matrix4x4 view = Matrix4x4.Perspective(60f, 1f, 0.3f, 100f) * Matrix4x4.Scale(new Vector3(1f, 1f, -1f));
+            PaintSelection square = new PaintSelection(view, new Rect(0f, 0f, 100f, 100f), Vector3.zero,
+                new System.Collections.Generic.List<Vector2> { new Vector2(40f, 40f), new Vector2(60f, 40f), new Vector2(60f, 60f), new Vector2(40f, 60f) });
+            Assert.True(square.Contains(new Vector3(0f, 0f, 5f), new Vector3(0f, 0f, -1f)));
+            Assert.False(square.Contains(new Vector3(0f, 0f, 5f), new Vector3(0f, 0f, 1f)));
+            Assert.False(square.Contains(new Vector3(3f, 0f, 5f), new Vector3(0f, 0f, -1f)));
+        }
+    }
+}
