@@ -114,6 +114,29 @@ namespace VesselPainter.Tests
         }
 
         [Fact]
+        public void RadialSymmetryPaintsTheTurnedSideOfAPartWithoutCounterparts()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.MirrorMode = true;
+            tool.Radius = 0.3f;
+            EditorLogic.fetch.symmetryMode = 1;
+            Player.Click(Editor.Front(0.5f, 0f));
+            // Half a turn about the part's up axis carries the dab to the back face.
+            Color32[] mask = Editor.Mask(Editor.Pod);
+            int front = 0, back = 0;
+            for (int y = 0; y < 256; y++)
+                for (int x = 0; x < 256; x++)
+                    if (mask[y * 256 + x].r > 0)
+                    {
+                        if (x / 43 == 2) front++;
+                        if (x / 43 == 5) back++;
+                    }
+            Assert.InRange(back, front * 0.8, front * 1.2);
+            Assert.True(front > 0);
+        }
+
+        [Fact]
         public void PaintStaysInsideARectangleSelectionUntilItIsCleared()
         {
             PaintTool tool = Editor.Open();
@@ -128,6 +151,22 @@ namespace VesselPainter.Tests
             Assert.True(inside < Editor.Mask(Editor.Pod).Length / 12);
             Player.ClickControl("Clear selection");
             Assert.False(tool.HasSelection);
+        }
+
+        [Fact]
+        public void PaintStaysInsideALassoSelection()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.CurrentTool = PaintTool.Tool.SelectLasso;
+            Player.MouseDown(Editor.Front(-0.9f, -0.9f));
+            Player.MouseDrag(Editor.Front(0.9f, -0.9f));
+            Player.MouseDrag(Editor.Front(-0.9f, 0.9f));
+            Player.MouseUp();
+            tool.CurrentTool = PaintTool.Tool.AreaFill;
+            Player.Click(Editor.Front(-0.5f, -0.5f));
+            int inside = Editor.Painted(Editor.Pod, 0);
+            Assert.InRange(inside, Editor.Mask(Editor.Pod).Length / 18, Editor.Mask(Editor.Pod).Length / 9);
         }
 
         [Fact]
@@ -163,6 +202,51 @@ namespace VesselPainter.Tests
             Player.ClickControl("OK");
             Assert.Equal(new Color(0f, 1f, 0f, before.a).ToString(), tool.LayerColor(0).ToString());
             Assert.NotEqual(before.ToString(), tool.LayerColor(0).ToString());
+        }
+
+        [Fact]
+        public void ColourFieldsChangeTheLayerAndCancelRestoresIt()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            Color before = tool.LayerColor(1);
+            Player.ClickControl("colour of Layer 2");
+            Player.ClickControl("field 1");
+            Player.Type("\b\b\b\b0");
+            Assert.Equal(0f, tool.LayerColor(1).r);
+            Player.ClickControl("Cancel");
+            Assert.Equal(before.r, tool.LayerColor(1).r, 4);
+            Assert.Equal(before.b, tool.LayerColor(1).b, 4);
+        }
+
+        [Fact]
+        public void ShapesAndAngleChangeTheFootprint()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            tool.Radius = 0.3f;
+            int Dab(PaintOverlay.BrushShape shape, int layer, float x)
+            {
+                tool.Shape = shape;
+                tool.Layer = layer;
+                Player.Click(Editor.Front(x, 0f));
+                return Editor.Painted(Editor.Pod, layer);
+            }
+            int dots = Dab(PaintOverlay.BrushShape.Dots, 0, -0.5f);
+            int star = Dab(PaintOverlay.BrushShape.Star, 1, -0.5f);
+            Assert.True(dots > 0 && star > dots * 2);
+            tool.Angle = 90f;
+            int across = Dab(PaintOverlay.BrushShape.Line, 2, 0.5f);
+            Color32[] mask = Editor.Mask(Editor.Pod);
+            tool.Angle = 0f;
+            Dab(PaintOverlay.BrushShape.Line, 3, 0.5f);
+            Assert.NotEqual(0, across);
+            // The turned bar and the upright one overlap only in the middle.
+            int both = 0;
+            for (int i = 0; i < mask.Length; i++)
+                if (mask[i].b > 0 && Editor.Mask(Editor.Pod)[i].a > 0)
+                    both++;
+            Assert.True(both < across / 3);
         }
 
         [Fact]
