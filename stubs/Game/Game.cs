@@ -15,7 +15,7 @@ public delegate void Callback();
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly, EditorAny, Flight, SpaceCentre }
+    public enum Startup { Instantly, EditorAny }
 
     public readonly Startup startup;
     public readonly bool once;
@@ -27,7 +27,7 @@ public class KSPAddon : Attribute
     }
 }
 
-public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT }
+public enum GameScenes { LOADING, SPACECENTER, EDITOR, FLIGHT }
 
 public class GameParameters
 {
@@ -237,7 +237,7 @@ public static class FlightGlobals
 
 public static class FlightDriver
 {
-    public enum StartupBehaviours { NEW_FROM_FILE, RESUME_SAVED_FILE }
+    public enum StartupBehaviours { RESUME_SAVED_FILE, NEW_FROM_FILE }
 
     public static string newShipToLoadPath;
     public static StartupBehaviours StartupBehaviour;
@@ -307,12 +307,7 @@ public class GameDatabase
 [Flags]
 public enum ControlTypes : ulong
 {
-    None = 0,
-    EDITOR_PAD_PICK_PLACE = 1,
-    EDITOR_ROTATE_PARTS = 2,
-    EDITOR_UI = 4,
-    CAMERACONTROLS = 8,
-    All = ulong.MaxValue
+    None = 0
 }
 
 public static class InputLockManager
@@ -327,7 +322,6 @@ namespace KSP.UI.Screens
     public class ApplicationLauncherButton
     {
         internal Callback onTrue, onFalse;
-        public Texture icon;
         public bool IsOn { get; private set; }
 
         public void SetTrue(bool makeCall) { IsOn = true; if (makeCall) onTrue(); }
@@ -340,7 +334,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, VAB = 1, SPH = 2, FLIGHT = 4 }
+        public enum AppScenes { VAB = 1, SPH = 2 }
 
         public static ApplicationLauncher Instance;
         public static bool Ready { get { return Instance != null; } }
@@ -349,7 +343,7 @@ namespace KSP.UI.Screens
         public ApplicationLauncherButton AddModApplication(Callback onTrue, Callback onFalse, Callback onHover,
             Callback onHoverOut, Callback onEnable, Callback onDisable, AppScenes visibleInScenes, Texture texture)
         {
-            ApplicationLauncherButton button = new ApplicationLauncherButton { onTrue = onTrue, onFalse = onFalse, icon = texture };
+            ApplicationLauncherButton button = new ApplicationLauncherButton { onTrue = onTrue, onFalse = onFalse };
             Buttons.Add(button);
             return button;
         }

@@ -73,10 +73,7 @@ namespace HostStandIn
 
         private static bool Starts(KSPAddon.Startup startup, GameScenes scene)
         {
-            return startup == KSPAddon.Startup.Instantly
-                || (startup == KSPAddon.Startup.EditorAny && scene == GameScenes.EDITOR)
-                || (startup == KSPAddon.Startup.Flight && scene == GameScenes.FLIGHT)
-                || (startup == KSPAddon.Startup.SpaceCentre && scene == GameScenes.SPACECENTER);
+            return startup == KSPAddon.Startup.Instantly || scene == GameScenes.EDITOR;
         }
 
         // The first live component of the type in the scene.

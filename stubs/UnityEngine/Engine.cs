@@ -53,14 +53,12 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
     {
         public bool enabled = true;
         public Material sharedMaterial;
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
 
         // The world box around the mesh's corners, as the engine keeps it for culling.
         public Bounds bounds
@@ -191,9 +189,7 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
 
         public Shader shader;
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public void SetColor(string property, Color value) { colors[property] = value; }
-        public Color GetColor(string property) { Color c; return colors.TryGetValue(property, out c) ? c : Color.clear; }
         public void SetTexture(string property, Texture value) { textures[property] = value; }
         public Texture GetTexture(string property) { Texture t; return textures.TryGetValue(property, out t) ? t : null; }
     }
@@ -244,13 +240,9 @@ namespace UnityEngine
         // Row 0 is the bottom row, as in the engine.
         public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, pixels, pixels.Length); }
-        public Color[] GetPixels() { return pixels.Select(p => (Color)p).ToArray(); }
         public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
-        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
 
         // Uploads to the graphics card in the engine; the pixels here are already where they are read.
-        public void Apply() { }
         public void Apply(bool updateMipmaps) { }
     }
 
@@ -354,8 +346,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Escape, Z, LeftShift, RightShift, LeftControl, RightControl, Backspace
+        None, Alpha1, Alpha2, Alpha3, Alpha4, Escape, Z, LeftShift, RightShift, LeftControl, RightControl
     }
 
     // Filled by HostStandIn.Player for each frame.

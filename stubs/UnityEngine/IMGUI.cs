@@ -9,8 +9,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, Repaint, Layout, Used }
-    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, Repaint, Used }
+    public enum TextAnchor { UpperLeft }
 
     public class Event
     {
@@ -118,7 +118,7 @@ namespace UnityEngine
 
         public static bool Button(Rect rect, string text) { return Pressed(rect, text, null); }
         public static bool Button(Rect rect, GUIContent content) { return Pressed(rect, content.text + content.tooltip, content.tooltip); }
-        public static void Label(Rect rect, string text) { Controls.Add(new KeyValuePair<string, Rect>(text, rect)); }
+        public static void Label(Rect rect, string text) { Controls.Add(new KeyValuePair<string, Rect>(text, new Rect(rect.x + offset.x, rect.y + offset.y, rect.width, rect.height))); }
         public static void DrawTexture(Rect rect, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect rect, Texture image, Rect texCoords) { }
 
