@@ -96,6 +96,30 @@ namespace VesselPainter.Tests
             Assert.True(square > round && round > diamond && diamond > line && line > 0);
             tool.Radius = 5f;
             Assert.Equal(PaintTool.MaxRadius, tool.Radius);
+            tool.Strength = 0f;
+            Assert.Equal(PaintTool.MinStrength, tool.Strength);
+            tool.Strength = 5f;
+            Assert.Equal(1f, tool.Strength);
+        }
+
+        [Fact]
+        public void SurfaceProjectionFromTheWindowKeepsTheBrushRoundOnASlantedFace()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            Editor.Pod.transform.rotation = Quaternion.AngleAxis(45f, Vector3.up);
+            Vector2 centre = EditorCamera.Instance.cam.WorldToScreenPoint(
+                Editor.Pod.transform.rotation * new Vector3(0f, 0f, -1f));
+            tool.Radius = 0.3f;
+            tool.Shape = PaintOverlay.BrushShape.Round;
+            Player.Click(centre);
+            int screen = Editor.Painted(Editor.Pod, 0);
+            Player.ClickControl("Projection: screen");
+            Assert.True(tool.SurfaceProjection);
+            tool.Layer = 1;
+            Player.Click(centre);
+            int surface = Editor.Painted(Editor.Pod, 1);
+            Assert.True(surface > 0 && surface < screen * 0.85f);
         }
 
         [Fact]

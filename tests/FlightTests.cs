@@ -45,6 +45,16 @@ namespace VesselPainter.Tests
         }
 
         [Fact]
+        public void AnotherSceneRequestDropsAPendingLaunch()
+        {
+            PaintedCraft();
+            GameEvents.onGameSceneLoadRequested.Fire(GameScenes.FLIGHT);
+            KspHost.LoadScene(GameScenes.LOADING);
+            KspHost.LoadScene(GameScenes.FLIGHT);
+            Assert.Equal(0, Editor.Painted(Fly(76), 0));
+        }
+
+        [Fact]
         public void LaunchFromTheSpaceCenterReadsTheCraftIdOfTheShipFile()
         {
             uint craft = PaintedCraft();
