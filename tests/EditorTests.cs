@@ -229,6 +229,27 @@ namespace VesselPainter.Tests
         }
 
         [Fact]
+        public void WheelAndBarsChangeTheLayerAndTheOriginalSwatchRestoresIt()
+        {
+            PaintTool tool = Editor.Open();
+            Editor.PaintMode();
+            Color before = tool.LayerColor(1);
+            Player.ClickControl("colour of Layer 2");
+            // The picker's controls lie at fixed offsets from its "New" label at (200, 68).
+            Rect label = GUI.Controls.First(c => c.Key == "New").Value;
+            void At(float x, float y) =>
+                Player.Click(new Vector2(label.x - 200f + x, Screen.height - (label.y - 68f + y)));
+            At(180f, 116f);
+            Color wheel = tool.LayerColor(1);
+            Assert.True(wheel.r > 0.6f && wheel.g < 0.1f && wheel.b < 0.1f);
+            At(34f, 200f + 5 * 22f + 10f);
+            Assert.Equal(0f, tool.LayerColor(1).r + tool.LayerColor(1).g + tool.LayerColor(1).b, 4);
+            At(240f, 92f);
+            Assert.Equal(before.g, tool.LayerColor(1).g, 3);
+            Assert.Equal(before.b, tool.LayerColor(1).b, 3);
+        }
+
+        [Fact]
         public void ColourFieldsChangeTheLayerAndCancelRestoresIt()
         {
             PaintTool tool = Editor.Open();
