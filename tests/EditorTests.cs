@@ -229,11 +229,18 @@ namespace VesselPainter.Tests
         }
 
         [Fact]
-        public void WheelAndBarsChangeTheLayerAndTheOriginalSwatchRestoresIt()
+        public void ColourFieldsWheelAndBarsChangeTheLayerAndCancelOrTheOriginalRestoresIt()
         {
             PaintTool tool = Editor.Open();
             Editor.PaintMode();
             Color before = tool.LayerColor(1);
+            Player.ClickControl("colour of Layer 2");
+            Player.ClickControl("field 1");
+            Player.Type("\b\b\b\b0");
+            Assert.Equal(0f, tool.LayerColor(1).r);
+            Player.ClickControl("Cancel");
+            Assert.Equal(before.r, tool.LayerColor(1).r, 4);
+            Assert.Equal(before.b, tool.LayerColor(1).b, 4);
             Player.ClickControl("colour of Layer 2");
             // The picker's controls lie at fixed offsets from its "New" label at (200, 68).
             Rect label = GUI.Controls.First(c => c.Key == "New").Value;
@@ -247,21 +254,6 @@ namespace VesselPainter.Tests
             At(240f, 92f);
             Assert.Equal(before.g, tool.LayerColor(1).g, 3);
             Assert.Equal(before.b, tool.LayerColor(1).b, 3);
-        }
-
-        [Fact]
-        public void ColourFieldsChangeTheLayerAndCancelRestoresIt()
-        {
-            PaintTool tool = Editor.Open();
-            Editor.PaintMode();
-            Color before = tool.LayerColor(1);
-            Player.ClickControl("colour of Layer 2");
-            Player.ClickControl("field 1");
-            Player.Type("\b\b\b\b0");
-            Assert.Equal(0f, tool.LayerColor(1).r);
-            Player.ClickControl("Cancel");
-            Assert.Equal(before.r, tool.LayerColor(1).r, 4);
-            Assert.Equal(before.b, tool.LayerColor(1).b, 4);
         }
 
         [Fact]
