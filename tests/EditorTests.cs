@@ -226,6 +226,10 @@ namespace VesselPainter.Tests
             Player.ClickControl("OK");
             Assert.Equal(new Color(0f, 1f, 0f, before.a).ToString(), tool.LayerColor(0).ToString());
             Assert.NotEqual(before.ToString(), tool.LayerColor(0).ToString());
+            Color[] saved = new Color[4];
+            uint craft = EditorLogic.fetch.ship.persistentId;
+            Assert.True(PaintCache.TryLoadPalette(PaintCache.CraftFolder(craft), saved));
+            Assert.Equal(tool.LayerColor(0).ToString(), saved[0].ToString());
         }
 
         [Fact]
