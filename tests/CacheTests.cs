@@ -52,6 +52,19 @@ namespace VesselPainter.Tests
             Reload(craft);
             Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));
             Assert.Equal(new Color(0f, 0f, 1f, 1f).ToString(), KspHost.Find<PaintTool>().LayerColor(2).ToString());
+            // The editor's undo rebuilds the part without its overlay, and the paint comes back.
+            Object.Destroy(Editor.Pod.gameObject);
+            EditorLogic.fetch.ship.parts.Clear();
+            Editor.Pod = KspHost.AddPart("pod", 1, Vector3.zero, new Vector3(2f, 2f, 2f));
+            EditorLogic.fetch.ship.parts.Add(Editor.Pod);
+            GameEvents.onEditorUndo.Fire(EditorLogic.fetch.ship);
+            Player.Frame();
+            Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));
+            // Without its own palette the craft takes the root one.
+            File.Delete(PaintCache.PalettePath(PaintCache.CraftFolder(craft)));
+            File.WriteAllLines(PaintCache.PalettePath(PaintCache.Folder), new[] { "1 0 0 1", "0 1 0 1", "1 1 0 1", "1 1 1 1" });
+            Reload(craft);
+            Assert.Equal(new Color(1f, 1f, 0f, 1f).ToString(), KspHost.Find<PaintTool>().LayerColor(2).ToString());
         }
 
         [Fact]
