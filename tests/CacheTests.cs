@@ -22,8 +22,7 @@ namespace VesselPainter.Tests
         private static void Reload(uint craft)
         {
             KspHost.LoadScene(GameScenes.EDITOR, typeof(PaintTool).Assembly);
-            Editor.Pod = KspHost.AddPart("pod", 1, Vector3.zero, new Vector3(2f, 2f, 2f));
-            EditorLogic.fetch.ship.parts.Add(Editor.Pod);
+            Editor.AddPod();
             EditorLogic.fetch.ship.persistentId = craft;
             GameEvents.onEditorLoad.Fire(EditorLogic.fetch.ship, CraftBrowserDialog.LoadType.Normal);
             Player.Frame();
@@ -55,8 +54,7 @@ namespace VesselPainter.Tests
             // The editor's undo rebuilds the part without its overlay, and the paint comes back.
             Object.Destroy(Editor.Pod.gameObject);
             EditorLogic.fetch.ship.parts.Clear();
-            Editor.Pod = KspHost.AddPart("pod", 1, Vector3.zero, new Vector3(2f, 2f, 2f));
-            EditorLogic.fetch.ship.parts.Add(Editor.Pod);
+            Editor.AddPod();
             GameEvents.onEditorUndo.Fire(EditorLogic.fetch.ship);
             Player.Frame();
             Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));

@@ -29,12 +29,18 @@ namespace VesselPainter.Tests
             KspHost.Boot(root, source, "test");
             KspHost.LoadScene(GameScenes.SPACECENTER, typeof(PaintTool).Assembly);
             KspHost.LoadScene(GameScenes.EDITOR, typeof(PaintTool).Assembly);
-            Pod = KspHost.AddPart("pod", 1, Vector3.zero, new Vector3(2f, 2f, 2f));
-            EditorLogic.fetch.ship.parts.Add(Pod);
+            AddPod();
             EditorCamera.Instance.transform.position = new Vector3(0f, 0f, -10f);
             Tool = KspHost.Find<PaintTool>();
             Player.Frame();
             return Tool;
+        }
+
+        // The pod, a 2 m box, added to the editor's craft.
+        public static void AddPod()
+        {
+            Pod = KspHost.AddPart("pod", 1, Vector3.zero, new Vector3(2f, 2f, 2f));
+            EditorLogic.fetch.ship.parts.Add(Pod);
         }
 
         public static void PaintMode()
