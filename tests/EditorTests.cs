@@ -275,7 +275,13 @@ namespace VesselPainter.Tests
             }
             int dots = Dab(PaintOverlay.BrushShape.Dots, 0, -0.5f);
             int star = Dab(PaintOverlay.BrushShape.Star, 1, -0.5f);
-            Assert.True(dots > 0 && star > dots * 2);
+            int square = Dab(PaintOverlay.BrushShape.Square, 0, 0.5f) - dots;
+            Assert.True(dots > 0 && star > dots * 2 && star < square / 2);
+            // The star's top point is painted, the square's corners beyond its points are not.
+            int Texel(float x, float y) => (int)((1f - y) * 128f) * 256 + (int)((5f + (x + 1f) * 0.5f) * 256f / 6f);
+            Color32[] stars = Editor.Mask(Editor.Pod);
+            Assert.True(stars[Texel(-0.5f, 0.18f)].g > 0);
+            Assert.Equal(0, stars[Texel(-0.26f, 0.24f)].g + stars[Texel(-0.74f, -0.24f)].g);
             tool.Angle = 90f;
             int across = Dab(PaintOverlay.BrushShape.Line, 2, 0.5f);
             Color32[] mask = Editor.Mask(Editor.Pod);

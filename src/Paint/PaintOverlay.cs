@@ -471,7 +471,7 @@ namespace VesselPainter.Paint
             float notch = 36f * Mathf.Deg2Rad;
             Vector2 edge = new Vector2(StarInnerRadius * Mathf.Cos(notch) - 1f, StarInnerRadius * Mathf.Sin(notch));
             Vector2 dir = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
-            float outline = -edge.y / (dir.x * edge.y - dir.y * edge.x);
+            float outline = edge.y / (dir.x * edge.y - dir.y * edge.x);
             return length / outline;
         }
 
