@@ -208,6 +208,19 @@ namespace VesselPainter.Tests
             Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));
             Player.ClickControl("Undo (");
             Assert.True(Editor.Painted(Editor.Pod, 0) < painted);
+            // A deleted part's steps go with it, so the next undo takes back the pod's stroke.
+            painted = Editor.Painted(Editor.Pod, 0);
+            Part tank = KspHost.AddPart("tank", 2, new Vector3(0f, -2.5f, 0f), new Vector3(2f, 2f, 2f));
+            EditorLogic.fetch.ship.parts.Add(tank);
+            Player.Click(Editor.Front(0f, 0.6f));
+            Player.Click(Editor.Front(0f, -2.5f));
+            Assert.True(Editor.Painted(tank, 0) > 0);
+            Object.Destroy(tank.gameObject);
+            EditorLogic.fetch.ship.parts.Remove(tank);
+            GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartDeleted, tank);
+            Player.Frame();
+            Player.Key(KeyCode.Z, KeyCode.LeftControl);
+            Assert.Equal(painted, Editor.Painted(Editor.Pod, 0));
         }
 
         [Fact]

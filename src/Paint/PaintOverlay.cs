@@ -67,32 +67,6 @@ namespace VesselPainter.Paint
             RefreshSurface();
         }
 
-        /// <summary>
-        /// An overlay whose object is gone counts as destroyed and compares equal to null, as
-        /// the engine's objects do.
-        /// </summary>
-        public static bool operator ==(PaintOverlay a, PaintOverlay b)
-        {
-            bool aNull = ReferenceEquals(a, null) || a.OverlayObject == null;
-            bool bNull = ReferenceEquals(b, null) || b.OverlayObject == null;
-            return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
-        }
-
-        public static bool operator !=(PaintOverlay a, PaintOverlay b)
-        {
-            return !(a == b);
-        }
-
-        public override bool Equals(object other)
-        {
-            return ReferenceEquals(this, other);
-        }
-
-        public override int GetHashCode()
-        {
-            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        }
-
         public void ClearDirty()
         {
             Dirty = false;

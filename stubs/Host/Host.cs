@@ -134,7 +134,7 @@ namespace HostStandIn
         private static readonly List<Event> Queued = new List<Event>();
 
         // One frame: Start where due, Update, coroutines, LateUpdate, OnGUI for each queued event
-        // and a repaint, end-of-frame coroutines, then the destroys.
+        // and a repaint, the destroys, then end-of-frame coroutines.
         public static void Frame()
         {
             // Behaviours added by a Start start in the same frame.
@@ -160,8 +160,8 @@ namespace HostStandIn
                 }
             }
             Queued.Clear();
-            Resume(true);
             UnityEngine.Object.DestroyPending();
+            Resume(true);
             Input.Pressed.Clear();
             Input.mousePressed = false;
             Time.frameCount++;
