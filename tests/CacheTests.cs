@@ -19,13 +19,14 @@ namespace VesselPainter.Tests
         }
 
         // The editor entered anew, and the craft loaded into it.
-        private static void Reload(uint craft)
+        private static void Reload(uint craft, bool frame = true)
         {
             KspHost.LoadScene(GameScenes.EDITOR, typeof(PaintTool).Assembly);
             Editor.AddPod();
             EditorLogic.fetch.ship.persistentId = craft;
             GameEvents.onEditorLoad.Fire(EditorLogic.fetch.ship, CraftBrowserDialog.LoadType.Normal);
-            Player.Frame();
+            if (frame)
+                Player.Frame();
         }
 
         [Fact]
@@ -63,6 +64,11 @@ namespace VesselPainter.Tests
             File.WriteAllLines(PaintCache.PalettePath(PaintCache.Folder), new[] { "1 0 0 1", "0 1 0 1", "1 1 0 1", "1 1 1 1" });
             Reload(craft);
             Assert.Equal(new Color(1f, 1f, 0f, 1f).ToString(), KspHost.Find<PaintTool>().LayerColor(2).ToString());
+            // A part deleted in the frame of its restore is pruned, and its refresh is skipped.
+            Reload(craft, false);
+            Object.Destroy(Editor.Pod.gameObject);
+            GameEvents.onEditorPartEvent.Fire(ConstructionEventType.PartDeleted, Editor.Pod);
+            Player.Frame();
         }
 
         [Fact]

@@ -67,6 +67,32 @@ namespace VesselPainter.Paint
             RefreshSurface();
         }
 
+        /// <summary>
+        /// An overlay that Destroy has run on compares equal to null; one whose object died with
+        /// its part does not, so pruning can still purge it.
+        /// </summary>
+        public static bool operator ==(PaintOverlay a, PaintOverlay b)
+        {
+            bool aNull = ReferenceEquals(a, null) || ReferenceEquals(a.OverlayObject, null);
+            bool bNull = ReferenceEquals(b, null) || ReferenceEquals(b.OverlayObject, null);
+            return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(PaintOverlay a, PaintOverlay b)
+        {
+            return !(a == b);
+        }
+
+        public override bool Equals(object other)
+        {
+            return ReferenceEquals(this, other);
+        }
+
+        public override int GetHashCode()
+        {
+            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+        }
+
         public void ClearDirty()
         {
             Dirty = false;
