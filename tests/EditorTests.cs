@@ -255,6 +255,10 @@ namespace VesselPainter.Tests
             Player.ClickControl("field 1");
             Player.Type("\b\b\b\b0");
             Assert.Equal(0f, tool.LayerColor(1).r);
+            // The hex field follows the fields, so retyping its last digit keeps red at 0.
+            Player.ClickControl("field 9");
+            Player.Type("\b" + ColorUtility.ToHtmlStringRGB(tool.LayerColor(1))[5]);
+            Assert.Equal(0f, tool.LayerColor(1).r);
             Player.ClickControl("Cancel");
             Assert.Equal(before.r, tool.LayerColor(1).r, 4);
             Assert.Equal(before.b, tool.LayerColor(1).b, 4);
@@ -266,6 +270,9 @@ namespace VesselPainter.Tests
             At(180f, 116f);
             Color wheel = tool.LayerColor(1);
             Assert.True(wheel.r > 0.6f && wheel.g < 0.1f && wheel.b < 0.1f);
+            Player.ClickControl("field 9");
+            Player.Type("\b" + ColorUtility.ToHtmlStringRGB(wheel)[5]);
+            Assert.Equal(wheel.g, tool.LayerColor(1).g, 2);
             At(34f, 200f + 5 * 22f + 10f);
             Assert.Equal(0f, tool.LayerColor(1).r + tool.LayerColor(1).g + tool.LayerColor(1).b, 4);
             At(240f, 92f);

@@ -328,7 +328,7 @@ namespace VesselPainter.UI
             hue = Mathf.Repeat(Mathf.Atan2(dy, dx) / (2f * Mathf.PI), 1f);
             saturation = Mathf.Clamp01(Mathf.Sqrt(dx * dx + dy * dy) / radius);
 
-            Refresh(skipField: -1, updateHex: false);
+            Refresh(skipField: -1, updateHex: true);
             Notify();
         }
 
@@ -360,7 +360,7 @@ namespace VesselPainter.UI
                 case Bar.I: intensity = Mathf.Lerp(1f, MaxIntensity, position); break;
             }
 
-            Refresh(skipField, updateHex: false);
+            Refresh(skipField, updateHex: true);
             Notify();
         }
 
