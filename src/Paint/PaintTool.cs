@@ -127,10 +127,10 @@ namespace VesselPainter.Paint
         /// Strengths are kept per tool family so switching between brush, eraser and fill keeps
         /// each one's own setting; the Strength property routes to the right one.
         /// </summary>
-        private float brushStrength = 0.35f;
+        private float brushStrength = DefaultStrength;
         private float eraserStrength = 1f;
         private float fillStrength = 1f;
-        private float hardness = 0.8f;
+        private float hardness = DefaultHardness;
         /// <summary>
         /// Current selection restricting paint, or null; selecting is true only while the mouse
         /// drag that builds the next selection is held.
@@ -258,7 +258,7 @@ namespace VesselPainter.Paint
             }
             set
             {
-                float clamped = Mathf.Clamp(value, MinStrength, MaxRadius);
+                float clamped = Mathf.Clamp(value, MinStrength, 1f);
                 if (tool == Tool.Eraser)
                     eraserStrength = clamped;
                 else if (tool == Tool.AreaFill)
@@ -446,7 +446,7 @@ namespace VesselPainter.Paint
             // Compared against squared distance, so probes fall about every half radius: radius
             // 0.1 gives 0.0025, meaning samples closer than 0.05 to the last probe are skipped.
             // The first and last samples are always probed.
-            float probeSpacing = ShapeStep * radius * radius;
+            float probeSpacing = 0.25f * radius * radius;
             int last = -1;
             for (int i = 0; i < points.Length; i++)
             {
@@ -1435,7 +1435,7 @@ namespace VesselPainter.Paint
                 if (FlightGlobals.GetPartUpwardsCached(renderer.gameObject) != part)
                     continue;
                 Bounds bounds = renderer.bounds;
-                bounds.Expand(ThinShapeStep);
+                bounds.Expand(0.1f);
                 if (!bounds.Contains(point))
                     continue;
                 float distance = PaintOverlay.DistanceToMesh(renderer, point);
@@ -1665,7 +1665,7 @@ namespace VesselPainter.Paint
             depth = Mathf.Max(depth, cam.nearClipPlane);
             float worldPerPixel = 2f * depth * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad)
                 / Mathf.Max(1f, cam.pixelHeight);
-            return worldPerPixel * 4f * 3f;
+            return worldPerPixel * LineSampleSpacing * LineMaxGap;
         }
 
         // Bridge gaps between spaced samples so drags, clicks, and pen strokes
