@@ -103,7 +103,7 @@ namespace VesselPainter.UI
 
             // Only the 22 px title strip drags the window; its rightmost 30 px are left out, which
             // covers the close button so clicks there are not taken as drags.
-            GUI.DragWindow(new Rect(0f, 0f, windowRect.width - ActionButtonHeight, 22f));
+            GUI.DragWindow(new Rect(0f, 0f, windowRect.width - 30f, 22f));
         }
 
         private void DrawTools()
@@ -233,7 +233,7 @@ namespace VesselPainter.UI
             if (tool.CurrentTool == PaintTool.Tool.AreaFill)
             {
                 GUILayout.Label("Fill");
-                tool.Strength = SliderRow("Strength", tool.Strength, 0.02f, 1f,
+                tool.Strength = SliderRow("Strength", tool.Strength, PaintTool.MinStrength, 1f,
                     Mathf.RoundToInt(tool.Strength * 100f) + " %");
                 return;
             }
@@ -260,16 +260,14 @@ namespace VesselPainter.UI
             // Size uses a log scale from 1 cm to 1 m of radius, so the slider runs from -2 to 0
             // and small sizes get as much travel as large ones. For radius 0.1 the slider sits at
             // -1, the middle, and the label shows the diameter, 20 cm.
-            const float minMetres = 0.01f;
-            const float maxMetres = 1f;
-            float minLog = Mathf.Log10(minMetres);
-            float maxLog = Mathf.Log10(maxMetres);
+            float minLog = Mathf.Log10(PaintTool.MinRadius);
+            float maxLog = Mathf.Log10(PaintTool.MaxRadius);
             float logSize = SliderRow("Size", Mathf.Log10(tool.Radius), minLog, maxLog,
                 FormatSize(tool.Radius * 2f));
             // Converts back from the slider: -1.5 gives a radius of about 0.032 m. Radius,
             // strength and hardness are written every frame, even when no slider moved.
             tool.Radius = Mathf.Pow(10f, logSize);
-            tool.Strength = SliderRow("Strength", tool.Strength, 0.02f, 1f,
+            tool.Strength = SliderRow("Strength", tool.Strength, PaintTool.MinStrength, 1f,
                 Mathf.RoundToInt(tool.Strength * 100f) + " %");
             tool.Hardness = SliderRow("Hardness", tool.Hardness, 0f, 1f,
                 Mathf.RoundToInt(tool.Hardness * 100f) + " %");
@@ -304,7 +302,7 @@ namespace VesselPainter.UI
             value = GUILayout.HorizontalSlider(value, min, max);
             GUILayout.EndVertical();
             GUILayout.Space(6f);
-            GUILayout.Label(valueText, GUILayout.Width(HintHeight), GUILayout.Height(SliderRowHeight));
+            GUILayout.Label(valueText, GUILayout.Width(52f), GUILayout.Height(SliderRowHeight));
             GUILayout.EndHorizontal();
             return value;
         }
