@@ -47,9 +47,8 @@ namespace VesselPainter.UI
         private const float WheelX = 10f;
         private const float WheelY = 26f;
         /// <summary>
-        /// DrawWindow sizes the wheel rect with BarWidth, while ApplyWheel, WheelPoint and the
-        /// texture use WheelSize. Both are 180, so the texture is drawn 1:1 and clicks line up with
-        /// the marker; they must stay equal.
+        /// DrawWindow's wheel rect, ApplyWheel, WheelPoint and the texture all use this size, so the
+        /// texture is drawn 1:1 and clicks line up with the marker.
         /// </summary>
         private const int WheelSize = 180;
 
@@ -103,10 +102,6 @@ namespace VesselPainter.UI
         private int grab = -1;   // 0 = wheel, 1-8 = bars, -1 = nothing
         
         public bool IsOpen { get; private set; }
-
-        public ColorPickerWindow()
-        {
-        }
 
         // ---- state --------------------------------------------------------
 
@@ -175,7 +170,7 @@ namespace VesselPainter.UI
             }
 
             // The wheel occupies a 180-pixel square, with the swatches to its right.
-            Rect wheelRect = new Rect(WheelX, WheelY, BarWidth, BarWidth);
+            Rect wheelRect = new Rect(WheelX, WheelY, WheelSize, WheelSize);
             Rect newRect = new Rect(NewSwatchX, NewSwatchY, SwatchWidth, SwatchHeight);
             Rect origRect = new Rect(NewSwatchX, OriginalSwatchY,
                 SwatchWidth, SwatchHeight);
@@ -202,7 +197,7 @@ namespace VesselPainter.UI
             {
                 // Rows are 22 pixels apart from 200, so the last bar (I, index 7) sits at 354.
                 float rowY = FirstRowY + i * RowHeight;
-                GUI.Label(new Rect(WheelX, rowY, RowHeight, 18f), BarLabels[i]);
+                GUI.Label(new Rect(WheelX, rowY, 22f, 18f), BarLabels[i]);
 
                 Rect bar = BarRect(i);
                 GUI.DrawTexture(bar, barTextures[i]);
@@ -227,8 +222,8 @@ namespace VesselPainter.UI
 
             // The hex row sits 6 pixels below the last bar row, at 382.
             float hexRowY = FirstRowY + BarCount * RowHeight + 6f;
-            GUI.Label(new Rect(WheelX, hexRowY, RowHeight, 18f), "#");
-            string hex = GUI.TextField(new Rect(34f, hexRowY, 100f, 18f), hexText);
+            GUI.Label(new Rect(WheelX, hexRowY, 22f, 18f), "#");
+            string hex = GUI.TextField(new Rect(BarX, hexRowY, 100f, 18f), hexText);
             if (hex != hexText)
             {
                 hexText = hex;
@@ -245,9 +240,9 @@ namespace VesselPainter.UI
             }
 
             // OK only closes, because the callback has already received every change.
-            if (GUI.Button(new Rect(110f, 420f, SwatchWidth, 24f), "OK"))
+            if (GUI.Button(new Rect(110f, 420f, 80f, 24f), "OK"))
                 Close();
-            if (GUI.Button(new Rect(200f, 420f, SwatchWidth, 24f), "Cancel"))
+            if (GUI.Button(new Rect(200f, 420f, 80f, 24f), "Cancel"))
             {
                 SetFromColor(original);
                 Refresh(skipField: -1, updateHex: true);
