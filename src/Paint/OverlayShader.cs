@@ -52,7 +52,7 @@ namespace VesselPainter.Paint
             if (!File.Exists(path))
             {
                 // A bundle from the first version may still sit here.
-                string legacy = KSPUtil.ApplicationRootPath + "GameData/VesselPainter/Shaders/" + OldBundleName;
+                string legacy = KSPUtil.ApplicationRootPath + BundleFolder + OldBundleName;
                 if (File.Exists(legacy))
                 {
                     path = legacy;
