@@ -334,13 +334,13 @@ namespace VesselPainter.Paint
             return true;
         }
 
-        private static string Sanitize(string rendererPath)
+        private static string Sanitize(string name)
         {
             // Slashes become dots, other characters invalid in file names become underscores.
             char[] invalid = Path.GetInvalidFileNameChars();
             // Slashes are replaced before the invalid-character pass, since a slash is itself
             // invalid and would otherwise become an underscore.
-            string result = rendererPath.Replace('/', '.');
+            string result = name.Replace('/', '.');
             foreach (char c in invalid) {
                 result = result.Replace(c, '_');
             }

@@ -1047,9 +1047,9 @@ namespace VesselPainter.Paint
                         Vector2.Distance(from, to) * 8f));
                     for (int j = 0; j < steps; j++)
                     {
-                        Vector2 local2 = Vector2.Lerp(from, to, j / (float)steps);
+                        Vector2 offset = Vector2.Lerp(from, to, j / (float)steps);
                         Vector3 screen = cam.WorldToScreenPoint(
-                            previewCenter + (right * local2.x + up * local2.y) * radius);
+                            previewCenter + (right * offset.x + up * offset.y) * radius);
                         // Points behind the camera are skipped; GUI y runs downward from the top,
                         // hence the flip.
                         if (screen.z < 0f)
@@ -1753,10 +1753,10 @@ namespace VesselPainter.Paint
                 for (int i = 0; i < partList.Count; i++)
                     if (partList[i] == part)
                         matching.Add(i);
-                Vector3[] pts = Pick(points, matching);
-                Vector3[] rts = Pick(rights, matching);
-                Vector3[] uns = Pick(ups, matching);
-                Vector3[] nrm = Pick(normals, matching);
+                Vector3[] partPoints = Pick(points, matching);
+                Vector3[] partRights = Pick(rights, matching);
+                Vector3[] partUps = Pick(ups, matching);
+                Vector3[] partNormals = Pick(normals, matching);
 
                 // Stock counterpart pairing beats the symmetry-tool math when
                 // the part has counterparts.
@@ -1767,8 +1767,8 @@ namespace VesselPainter.Paint
                         if (counterpart == null)
                             continue;
                         Matrix4x4 map = CounterpartMap(part, counterpart);
-                        PaintNear(Apply(map, pts), ApplyVectors(map, rts),
-                            ApplyVectors(map, uns), ApplyVectors(map, nrm),
+                        PaintNear(Apply(map, partPoints), ApplyVectors(map, partRights),
+                            ApplyVectors(map, partUps), ApplyVectors(map, partNormals),
                             Neighbourhood(new List<Part> { counterpart }),
                             paintStrength, stroke, map.inverse);
                     }
@@ -1777,8 +1777,8 @@ namespace VesselPainter.Paint
 
                 // Symmetry-tool maps paint back onto the same part only.
                 foreach (Matrix4x4 map in SymmetricMaps(part))
-                    PaintNear(Apply(map, pts), ApplyVectors(map, rts), ApplyVectors(map, uns),
-                        ApplyVectors(map, nrm), new List<Part> { part },
+                    PaintNear(Apply(map, partPoints), ApplyVectors(map, partRights), ApplyVectors(map, partUps),
+                        ApplyVectors(map, partNormals), new List<Part> { part },
                         paintStrength, stroke, map.inverse);
             }
         }
